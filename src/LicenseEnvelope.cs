@@ -18,4 +18,8 @@ namespace ScreenTone {
         public string payload { get; set; }
         public string signature { get; set; }
     }
+
+    internal sealed class LicenseError {
+        public string message { get; set; }
+    }
 }
