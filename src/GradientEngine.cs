@@ -247,12 +247,12 @@ namespace ScreenTone
             using (System.Net.Http.HttpClient http=new System.Net.Http.HttpClient())
             {
                 http.Timeout=TimeSpan.FromSeconds(25); http.DefaultRequestHeaders.UserAgent.ParseAdd("Wavely/1.0");
-                System.Net.Http.HttpResponseMessage response=await http.PostAsync(new Uri("https://license.example/activate"),new System.Net.Http.StringContent(Json.Serialize(new {key=key,machineId=MachineId()}),Encoding.UTF8,"application/json")).ConfigureAwait(false);
+                System.Net.Http.HttpResponseMessage response=await http.PostAsync(new Uri(Environment.GetEnvironmentVariable("WAVELY_ACTIVATION_URL") ?? "https://license.example/activate"),new System.Net.Http.StringContent(Json.Serialize(new {key=key,machineId=MachineId()}),Encoding.UTF8,"application/json")).ConfigureAwait(false);
                 string text=await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if(!response.IsSuccessStatusCode) {LicenseError error;try{error=Json.Deserialize<LicenseError>(text);}catch(Exception){throw new Exception("Сервис активации временно недоступен.");}throw new Exception(error!=null && !string.IsNullOrEmpty(error.message)?error.message:"Ключ не активирован.");}
                 // The reply is validated before saving, so a rejected reply never overwrites the
-                // stored licence. Current is assigned last, after both files are written.
-                LicensePayload p=Validate(text);Save(LicenseFile,text);Save(ClockFile,DateTimeOffset.UtcNow.ToString("O"));Current=p;
+                // stored licence. Current is assigned last, after the files are written.
+                LicensePayload p=Validate(text);Save(RenewalKeyFile,key);Save(LicenseFile,text);Save(ClockFile,DateTimeOffset.UtcNow.ToString("O"));Current=p;
             }
         }
     }
