@@ -7,6 +7,10 @@ for dir in "$@"; do
     gcc -shared -fPIC -o "$dir/libkernel32.so" "$stubs/kernel32.c" -ldl &&
     gcc -shared -fPIC -o "$dir/libnvapi64.so" "$stubs/nvapi64.c" &&
     gcc -shared -fPIC -o "$dir/libMagnification.so" "$stubs/magnification.c" || return 1
+    # Mono's own config sends kernel32.dll to its internal functions; this map in Wavely.exe.config
+    # sends it to the stand-in instead.
+    grep -q libkernel32 "$dir/Wavely.exe.config" ||
+        sed -i 's|</configuration>|  <dllmap dll="kernel32.dll" target="libkernel32.so" os="!windows" />\n</configuration>|' "$dir/Wavely.exe.config"
 done
 stand_ins=$(mktemp -d)
 export MONO_REGISTRY_PATH="$stand_ins/registry"
