@@ -50,6 +50,9 @@ static int write_state(const char *path) {
     return fclose(file) == 0 ? OK : FAILED;
 }
 
+/* True when s is not the open session. */
+static int closed(void *s) { return s != &session || !session_open; }
+
 static Profile *handle(void *profile) {
     intptr_t index = (intptr_t)profile - 1;
     return index >= 0 && index < session.count ? &session.profiles[index] : NULL;
@@ -66,7 +69,7 @@ static int CreateSession(void **handle_out) {
 }
 
 static int DestroySession(void *s) {
-    if (s != &session || !session_open) return BAD_ARGUMENT;
+    if (closed(s)) return BAD_ARGUMENT;
     session_open = 0;
     return OK;
 }
@@ -75,7 +78,7 @@ static int LoadSettings(void *s) {
     FILE *file;
     char line[NAME + 16];
     Profile *profile = NULL;
-    if (s != &session || !session_open) return BAD_ARGUMENT;
+    if (closed(s)) return BAD_ARGUMENT;
     session.count = 0;
     if (!(file = fopen(state_path(), "r"))) return OK;
     while (fgets(line, sizeof line, file)) {
@@ -94,12 +97,12 @@ static int LoadSettings(void *s) {
 }
 
 static int SaveSettings(void *s) {
-    return s == &session && session_open ? write_state(state_path()) : BAD_ARGUMENT;
+    return closed(s) ? BAD_ARGUMENT : write_state(state_path());
 }
 
 static int SaveSettingsToFile(void *s, const uint16_t *path) {
     char name[1024];
-    if (s != &session || !session_open) return BAD_ARGUMENT;
+    if (closed(s)) return BAD_ARGUMENT;
     narrow(path, name, sizeof name);
     return write_state(name);
 }
@@ -107,7 +110,7 @@ static int SaveSettingsToFile(void *s, const uint16_t *path) {
 static int FindProfileByName(void *s, const uint16_t *wide, void **profile) {
     char name[NAME];
     int p;
-    if (s != &session || !session_open) return BAD_ARGUMENT;
+    if (closed(s)) return BAD_ARGUMENT;
     narrow(wide, name, sizeof name);
     for (p = 0; p < session.count; p++)
         if (!strcmp(session.profiles[p].name, name)) { *profile = (void *)(intptr_t)(p + 1); return OK; }
@@ -117,7 +120,7 @@ static int FindProfileByName(void *s, const uint16_t *wide, void **profile) {
 static int FindApplicationByName(void *s, const uint16_t *wide, void **profile, void *app) {
     char name[NAME];
     int p, i;
-    if (s != &session || !session_open) return BAD_ARGUMENT;
+    if (closed(s)) return BAD_ARGUMENT;
     if (*(uint32_t *)app != (0x3008 | 0x10000)) return BAD_VERSION;
     narrow(wide, name, sizeof name);
     for (p = 0; p < session.count; p++)
@@ -128,7 +131,7 @@ static int FindApplicationByName(void *s, const uint16_t *wide, void **profile, 
 
 static int CreateProfile(void *s, void *data, void **profile) {
     Profile *created;
-    if (s != &session || !session_open || session.count == PROFILES) return BAD_ARGUMENT;
+    if (closed(s) || session.count == PROFILES) return BAD_ARGUMENT;
     if (*(uint32_t *)data != (0x1014 | 0x10000)) return BAD_VERSION;
     created = memset(&session.profiles[session.count++], 0, sizeof *created);
     narrow((const uint16_t *)((char *)data + 4), created->name, NAME);
@@ -138,7 +141,7 @@ static int CreateProfile(void *s, void *data, void **profile) {
 
 static int CreateApplication(void *s, void *profile, void *app) {
     Profile *target = handle(profile);
-    if (s != &session || !target || target->app_count == APPS) return BAD_ARGUMENT;
+    if (closed(s) || !target || target->app_count == APPS) return BAD_ARGUMENT;
     if (*(uint32_t *)app != (0x3008 | 0x10000)) return BAD_VERSION;
     narrow((const uint16_t *)((char *)app + 8), target->apps[target->app_count++], NAME);
     return OK;
@@ -148,7 +151,7 @@ static int SetSetting(void *s, void *profile, void *setting) {
     Profile *target = handle(profile);
     uint32_t id, value;
     int i;
-    if (s != &session || !target) return BAD_ARGUMENT;
+    if (closed(s) || !target) return BAD_ARGUMENT;
     if (*(uint32_t *)setting != (0x3020 | 0x10000)) return BAD_VERSION;
     id = *(uint32_t *)((char *)setting + 0x1004);
     value = *(uint32_t *)((char *)setting + 0x201C);
@@ -163,7 +166,7 @@ static int SetSetting(void *s, void *profile, void *setting) {
 static int RestoreSetting(void *s, void *profile, uint32_t id) {
     Profile *target = handle(profile);
     int i;
-    if (s != &session || !target) return BAD_ARGUMENT;
+    if (closed(s) || !target) return BAD_ARGUMENT;
     for (i = 0; i < target->setting_count; i++)
         if (target->ids[i] == id) {
             target->setting_count--;
