@@ -9,7 +9,7 @@ source stubs/env.sh "$out"
 export XDG_DATA_HOME="$stand_ins/data" WAVELY_NVAPI_STATE="$stand_ins/nvapi.txt" WAVELY_MAGNIFICATION_FILE="$stand_ins/screen.txt"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-xvfb-run -a mono "$runner" "$out/Wavely.Tests.dll" -noshadow -parallel none $XUNIT_ARGS | tee "$stand_ins/log"
+xvfb-run -a mono "$runner" "$out/Wavely.Tests.dll" -noshadow -parallel none | tee "$stand_ins/log"
 status=${PIPESTATUS[0]}
 # xunit's summary line: "Total: N, Errors: N, Failed: N, Skipped: N, ...".
 read total errors failed < <(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\).*/\1 \2 \3/p' "$stand_ins/log" | tail -n 1)
