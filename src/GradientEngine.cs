@@ -143,8 +143,7 @@ namespace ScreenTone
         /// </summary>
         public static Form Window(bool activation, string message)
     {
-        bool actWnd = activation;
-        Form form=new Form{Text=actWnd?"Wavely - Активация":"Wavely - Подписка",ClientSize=new Size(520,340),MinimumSize=new Size(536,379),MaximumSize=new Size(536,379),StartPosition=FormStartPosition.CenterScreen,BackColor=GradientTheme.Canvas,ForeColor=GradientTheme.Text,Font=AppTypography.Create(11),MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedSingle,AutoScroll=false};
+        Form form=new Form{Text=activation?"Wavely - Активация":"Wavely - Подписка",ClientSize=new Size(520,340),MinimumSize=new Size(536,379),MaximumSize=new Size(536,379),StartPosition=FormStartPosition.CenterScreen,BackColor=GradientTheme.Canvas,ForeColor=GradientTheme.Text,Font=AppTypography.Create(11),MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedSingle,AutoScroll=false};
         TableLayoutPanel root=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24,14,24,16),ColumnCount=1,RowCount=6,AutoScroll=false,GrowStyle=TableLayoutPanelGrowStyle.FixedSize};root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,64));root.RowStyles.Add(new RowStyle(SizeType.Absolute,34));root.RowStyles.Add(new RowStyle(SizeType.Absolute,52));root.RowStyles.Add(new RowStyle(SizeType.Absolute,38));root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
         Panel hero=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(18,35,48),Margin=new Padding(0,0,0,6)};
         PictureBox logo=new PictureBox{Size=new Size(40,40),Location=new Point(12,7),SizeMode=PictureBoxSizeMode.Zoom,BackColor=Color.Transparent};
@@ -153,14 +152,14 @@ namespace ScreenTone
         using(Stream resource=typeof(MainForm).Assembly.GetManifestResourceStream("Wavely.Logo.png")) using(Image loaded=Image.FromStream(resource)) logo.Image=new Bitmap(loaded);
         logo.Disposed+=delegate { if(logo.Image!=null) logo.Image.Dispose(); };
         Label product=new Label{Text="WAVELY",Location=new Point(64,8),AutoSize=true,Font=AppTypography.Create(18,true),ForeColor=Color.FromArgb(115,219,250)};
-        Label headline=new Label{Text=actWnd?"Активация подписки":"Информация о подписке",Location=new Point(66,34),AutoSize=true,Font=AppTypography.Create(8),ForeColor=GradientTheme.Muted};
+        Label headline=new Label{Text=activation?"Активация подписки":"Информация о подписке",Location=new Point(66,34),AutoSize=true,Font=AppTypography.Create(8),ForeColor=GradientTheme.Muted};
         hero.Controls.Add(logo);hero.Controls.Add(product);hero.Controls.Add(headline);
         Label info=new Label{Text=message,Dock=DockStyle.Fill,Font=AppTypography.Create(10),ForeColor=GradientTheme.Muted,TextAlign=ContentAlignment.MiddleLeft};
-        TextBox key=new TextBox{Dock=DockStyle.Fill,MaxLength=64,Font=AppTypography.Create(13,true),CharacterCasing=CharacterCasing.Upper,TextAlign=HorizontalAlignment.Center,BorderStyle=BorderStyle.FixedSingle,BackColor=Color.FromArgb(28,39,47),ForeColor=GradientTheme.Text,Visible=actWnd,Margin=new Padding(0,3,0,3)};
+        TextBox key=new TextBox{Dock=DockStyle.Fill,MaxLength=64,Font=AppTypography.Create(13,true),CharacterCasing=CharacterCasing.Upper,TextAlign=HorizontalAlignment.Center,BorderStyle=BorderStyle.FixedSingle,BackColor=Color.FromArgb(28,39,47),ForeColor=GradientTheme.Text,Visible=activation,Margin=new Padding(0,3,0,3)};
         Label status=new Label{Dock=DockStyle.Fill,Font=AppTypography.Create(11),ForeColor=GradientTheme.Text};
         // The countdown and dates appear only when a licence is loaded. Otherwise the info window
         // shows just the message and the button.
-        if(!actWnd&&Current!=null)
+        if(!activation&&Current!=null)
         {
             DateTimeOffset end=DateTimeOffset.Parse(Current.expiresAt);
             key.Visible=false;
@@ -186,11 +185,11 @@ namespace ScreenTone
             // Started only when time remains; an expired licence shows zero without ticking.
             if(end>DateTimeOffset.UtcNow) countdownTimer.Start();
         }
-        Button action=new Button{Text=actWnd?"Активировать":"Закрыть",Dock=DockStyle.Fill,FlatStyle=FlatStyle.Flat,BackColor=Color.FromArgb(31,123,133),ForeColor=Color.White,Font=AppTypography.Create(12,true),Margin=new Padding(0,8,0,0)};
+        Button action=new Button{Text=activation?"Активировать":"Закрыть",Dock=DockStyle.Fill,FlatStyle=FlatStyle.Flat,BackColor=Color.FromArgb(31,123,133),ForeColor=Color.White,Font=AppTypography.Create(12,true),Margin=new Padding(0,8,0,0)};
         action.FlatAppearance.BorderSize=0;action.FlatAppearance.MouseOverBackColor=Color.FromArgb(39,145,153);action.FlatAppearance.MouseDownBackColor=Color.FromArgb(25,101,111);
         action.Click+=async delegate
         {
-            if(!actWnd){form.Close();return;}
+            if(!activation){form.Close();return;}
             // Checks the format before any network call: the prefix then five groups of eight hex
             // digits.
             if(!Regex.IsMatch(key.Text.Trim(),"^WAVELY-(?:[A-F0-9]{8}-){4}[A-F0-9]{8}$",RegexOptions.IgnoreCase)) {info.Text="Проверьте формат ключа WAVELY-.";return;}
@@ -202,10 +201,10 @@ namespace ScreenTone
         };
         root.Controls.Add(action,0,5);
         // The dates label belongs only to info mode.
-        if(!actWnd) root.Controls.Add(status,0,4); else status.Dispose();
+        if(!activation) root.Controls.Add(status,0,4); else status.Dispose();
         root.Controls.Add(info,0,1);
         root.Controls.Add(hero,0,0);
-        if(actWnd)
+        if(activation)
         {
             root.Controls.Add(key,0,2);
             Label hint=new Label{Text="Ключ вида WAVELY-XXXXXXXX-XXXXXXXX-XXXXXXXX-XXXXXXXX-XXXXXXXX",Dock=DockStyle.Fill,Font=AppTypography.Create(8),ForeColor=GradientTheme.Muted,TextAlign=ContentAlignment.MiddleCenter};
