@@ -203,9 +203,8 @@ namespace ScreenTone {
                         string.Join(", ", unavailable.ToArray());
                 if (beforeSave != null) beforeSave();
                 Check(query, Function<SessionCall>(query, 0xFCBC7E14)(session));
-                string report = (restore ? "Сброшено" : "Применено") + " параметров ROB RUN: " +
+                return (restore ? "Сброшено" : "Применено") + " параметров ROB RUN: " +
                     applied + " из " + ids.Length + ". Перезапустите игру.";
-                return report;
             } finally {
                 // The nested finally blocks make each teardown step run even when the one before
                 // it throws. Session teardown happens only if a session was created, and the
