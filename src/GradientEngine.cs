@@ -12,7 +12,6 @@ using System.IO;
 using System.Net.Http;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -243,10 +242,10 @@ namespace ScreenTone
         /// </summary>
         public static async System.Threading.Tasks.Task Activate(string key)
         {
-            using (System.Net.Http.HttpClient http=new System.Net.Http.HttpClient())
+            using (HttpClient http=new HttpClient())
             {
                 http.Timeout=TimeSpan.FromSeconds(25); http.DefaultRequestHeaders.UserAgent.ParseAdd("Wavely/1.0");
-                System.Net.Http.HttpResponseMessage response=await http.PostAsync(new Uri(Environment.GetEnvironmentVariable("WAVELY_ACTIVATION_URL") ?? "https://license.example/activate"),new System.Net.Http.StringContent(Json.Serialize(new {key=key,machineId=MachineId()}),Encoding.UTF8,"application/json")).ConfigureAwait(false);
+                HttpResponseMessage response=await http.PostAsync(new Uri(Environment.GetEnvironmentVariable("WAVELY_ACTIVATION_URL") ?? "https://license.example/activate"),new StringContent(Json.Serialize(new {key=key,machineId=MachineId()}),Encoding.UTF8,"application/json")).ConfigureAwait(false);
                 string text=await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if(!response.IsSuccessStatusCode) {LicenseError error;try{error=Json.Deserialize<LicenseError>(text);}catch(Exception){throw new Exception("Сервис активации временно недоступен.");}throw new Exception(error!=null && !string.IsNullOrEmpty(error.message)?error.message:"Ключ не активирован.");}
                 // The reply is validated before saving, so a rejected reply never overwrites the

@@ -97,12 +97,12 @@ namespace ScreenTone {
                 // One second before expiry, the reset must not run and the call must return false.
                 if (RestoreExpired(path, expiresAt.AddSeconds(-1), reset) || resets != 0)
                     throw new InvalidOperationException("Сброс вызван до окончания подписки.");
-                var failure = new System.IO.IOException("Тестовая ошибка драйвера.");
+                var failure = new IOException("Тестовая ошибка драйвера.");
                 // A reset that throws must let that same exception out; the rethrow catches any
                 // other IOException.
                 try {
                     RestoreExpired(path, expiresAt, delegate { throw failure; });
-                } catch (System.IO.IOException caught) {
+                } catch (IOException caught) {
                     if (caught != failure) throw;
                 }
                 if (!File.Exists(path))
