@@ -150,7 +150,7 @@ namespace ScreenTone
         // The copy is freed when the logo is disposed.
         using(Stream resource=typeof(MainForm).Assembly.GetManifestResourceStream("Wavely.Logo.png")) using(Image loaded=Image.FromStream(resource)) logo.Image=new Bitmap(loaded);
         logo.Disposed+=delegate { if(logo.Image!=null) logo.Image.Dispose(); };
-        Label product=new Label{Text="WAVELY",Location=new Point(64,8),AutoSize=true,Font=AppTypography.Create(18,true),ForeColor=Color.FromArgb(115,219,250)};
+        Label product=new Label{Text="WAVELY",Location=new Point(64,8),AutoSize=true,Font=AppTypography.Create(18,true),ForeColor=GradientTheme.Accent};
         Label headline=new Label{Text=activation?"Активация подписки":"Информация о подписке",Location=new Point(66,34),AutoSize=true,Font=AppTypography.Create(8),ForeColor=GradientTheme.Muted};
         hero.Controls.Add(logo);hero.Controls.Add(product);hero.Controls.Add(headline);
         Label info=new Label{Text=message,Dock=DockStyle.Fill,Font=AppTypography.Create(10),ForeColor=GradientTheme.Muted,TextAlign=ContentAlignment.MiddleLeft};

@@ -48,7 +48,7 @@ namespace ScreenTone {
                 graphics.FillPath(background, path);
                 graphics.DrawPath(border, path);
             }
-            using (Pen accent = new Pen(Color.FromArgb(115, 219, 250), 2)) {
+            using (Pen accent = new Pen(GradientTheme.Accent, 2)) {
                 // The clock icon is a 26-pixel circle centred at (31, 40), with one hand pointing
                 // 8 pixels up and the other pointing toward the lower right.
                 graphics.DrawEllipse(accent, 18, 27, 26, 26);
@@ -73,7 +73,7 @@ namespace ScreenTone {
                     new Rectangle(58, 10, Width - 72, 24), Color.FromArgb(190, 211, 220),
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
                 TextRenderer.DrawText(graphics, value, subscription,
-                    new Rectangle(58, 34, Width - 72, 34), Color.FromArgb(115, 219, 250),
+                    new Rectangle(58, 34, Width - 72, 34), GradientTheme.Accent,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             }
         }
