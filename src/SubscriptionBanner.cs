@@ -68,11 +68,11 @@ namespace ScreenTone {
             }
             // Both fonts are created for each paint and disposed right after drawing.
             using (Font label = AppTypography.Create(10.0F, true))
-            using (Font subscription = AppTypography.Create(18.0F, true)) {
+            using (Font countdown = AppTypography.Create(18.0F, true)) {
                 TextRenderer.DrawText(graphics, "До окончания подписки", label,
                     new Rectangle(58, 10, Width - 72, 24), Color.FromArgb(190, 211, 220),
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-                TextRenderer.DrawText(graphics, value, subscription,
+                TextRenderer.DrawText(graphics, value, countdown,
                     new Rectangle(58, 34, Width - 72, 34), GradientTheme.Accent,
                     TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             }
